@@ -16,6 +16,7 @@ using Infrastructure.Services;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 
@@ -55,7 +56,7 @@ services.AddScoped<IUserDirectory, UserDirectory>();
 services.AddScoped<ICurrentUserService, CurrentUserService>();
 
 var app = builder.Build();
-BusinessTime.TimeZoneId = config["Regional:TimeZoneId"] ?? "UTC";
+BusinessTime.TimeZoneId = app.Services.GetRequiredService<IOptions<RegionalOptions>>().Value.TimeZoneId;
 
 using (var scope = app.Services.CreateScope())
 {

@@ -20,7 +20,10 @@ public class MasterTests : IClassFixture<ApiFactory>
 
             var active = await client.GetJsonAsync($"{url}?activeOnly=true&search=first");
             Assert.Equal(1, active.GetProperty("totalCount").GetInt32());
-            Assert.Equal(2, (await client.GetJsonAsync($"{url}?search={kind}")).GetProperty("totalCount").GetInt32());
+            // Without a sort field the list follows SortOrder.
+            var all = await client.GetJsonAsync($"{url}?search={kind}");
+            Assert.Equal(2, all.GetProperty("totalCount").GetInt32());
+            Assert.Equal("Retired " + kind, all.GetProperty("items")[0].GetProperty("name").GetString());
             Assert.Equal(id, (await client.GetJsonAsync($"{url}/by-name?name=First {kind}")).GetProperty("id").GetInt32());
 
             await client.PutJsonAsync($"{url}/{id}", new { name = "Renamed " + kind, isActive = true });
