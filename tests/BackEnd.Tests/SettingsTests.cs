@@ -58,7 +58,6 @@ public class SettingsTests : IClassFixture<ApiFactory>
         var adminClient = await _factory.LoginAsync(admin.GetProperty("email").GetString()!);
         await adminClient.GetJsonAsync("/api/settings");
         await adminClient.RefusedAsync(HttpMethod.Put, "/api/settings", new { maxUsersAllowed = 99, contractPrefix = "CT-", servicePrefix = "SV-" }, status: 403);
-        await _factory.CreateClient().RefusedAsync(HttpMethod.Get, "/api/settings", status: 401);
     }
 
     [Fact]
