@@ -90,7 +90,7 @@ namespace Infrastructure.Repositories
             // has an order.
             items = (query.SortField ?? string.Empty).ToLowerInvariant() switch
             {
-                "contractno" => descending ? items.OrderByDescending(x => x.Id) : items.OrderBy(x => x.Id),
+                "contractno" => descending ? items.OrderByDescending(x => x.ContractNo) : items.OrderBy(x => x.ContractNo),
                 "customername" => descending ? items.OrderByDescending(x => x.Customer.Name) : items.OrderBy(x => x.Customer.Name),
                 "startdate" => descending ? items.OrderByDescending(x => x.StartDate) : items.OrderBy(x => x.StartDate),
                 "enddate" => descending ? items.OrderByDescending(x => x.EndDate) : items.OrderBy(x => x.EndDate),
