@@ -1,4 +1,3 @@
-#nullable disable
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
