@@ -236,8 +236,8 @@ namespace Infrastructure.Repositories
             {
                 ItemId = g.Key,
                 Total = g.Count(),
-                Open = g.Count(x => x.StatusId != 4),
-                Closed = g.Count(x => x.StatusId == 4),
+                Open = g.Count(x => x.StatusId != ServiceRepository.ClosedStatusId),
+                Closed = g.Count(x => x.StatusId == ServiceRepository.ClosedStatusId),
                 Charges = g.Sum(x => x.ServiceCharge ?? 0)
             }).ToListAsync();
 
@@ -247,18 +247,18 @@ namespace Infrastructure.Repositories
             // services, still get a row, and their missing side falls back to zeros.
             return contractRows.Select(x => x.ItemId).Union(serviceRows.Select(x => x.ItemId)).Distinct().Select(itemId =>
             {
-                var contracts = contractRows.FirstOrDefault(x => x.ItemId == itemId);
+                var contract = contractRows.FirstOrDefault(x => x.ItemId == itemId);
                 var service = serviceRows.FirstOrDefault(x => x.ItemId == itemId);
                 return new ProductReportRow
                 {
                     ProductServiceItemId = itemId,
                     ProductName = itemId.HasValue && names.TryGetValue(itemId.Value, out var name) ? name : "Not specified",
-                    TotalContracts = contracts?.Total ?? 0,
-                    ActiveContracts = contracts?.Active ?? 0,
-                    ExpiredContracts = contracts?.Expired ?? 0,
-                    TotalQuantity = contracts?.Quantity ?? 0,
-                    ContractValue = contracts?.Value ?? 0,
-                    RemainingPayment = contracts?.Remaining ?? 0,
+                    TotalContracts = contract?.Total ?? 0,
+                    ActiveContracts = contract?.Active ?? 0,
+                    ExpiredContracts = contract?.Expired ?? 0,
+                    TotalQuantity = contract?.Quantity ?? 0,
+                    ContractValue = contract?.Value ?? 0,
+                    RemainingPayment = contract?.Remaining ?? 0,
                     TotalServices = service?.Total ?? 0,
                     OpenServices = service?.Open ?? 0,
                     ClosedServices = service?.Closed ?? 0,

@@ -35,7 +35,7 @@ namespace Infrastructure.Repositories
         /// Status 4 marks a job as closed here; the open/closed groups and the closed counts all
         /// depend on this value.
         /// </summary>
-        private const int ClosedStatusId = 4;
+        internal const int ClosedStatusId = 4;
 
         private readonly AppDbContext _context;
         public ServiceRepository(AppDbContext context) { _context = context; }
