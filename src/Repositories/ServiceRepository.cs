@@ -116,7 +116,8 @@ namespace Infrastructure.Repositories
             if (query.PlannedTo.HasValue) q = q.Where(x => x.PlannedDate <= query.PlannedTo.Value.Date);
 
             var descending = query.IsDescending;
-            IOrderedQueryable<Service> ordered = (query.SortField ?? string.Empty).ToLowerInvariant() switch
+            // Ordering comes before paging so Skip and Take return stable pages.
+            q = (query.SortField ?? string.Empty).ToLowerInvariant() switch
             {
                 "serviceno" or "createddate" => descending ? q.OrderByDescending(x => x.Id) : q.OrderBy(x => x.Id),
                 "customername" => descending ? q.OrderByDescending(x => x.Customer.Name) : q.OrderBy(x => x.Customer.Name),
@@ -125,8 +126,6 @@ namespace Infrastructure.Repositories
                 "closedatetime" => descending ? q.OrderByDescending(x => x.CloseDateTime) : q.OrderBy(x => x.CloseDateTime),
                 _ => q.OrderByDescending(x => x.Id),
             };
-            // Ordering comes before paging so Skip and Take return stable pages.
-            q = ordered;
 
             return await q.ToPagedListAsync(query);
         }
