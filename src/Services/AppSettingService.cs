@@ -149,7 +149,7 @@ public class AppSettingService : IAppSettingService
             HasLogo = !string.IsNullOrWhiteSpace(settings.LogoContentType),
             TechnicianRoleEnabled = settings.TechnicianRoleEnabled,
             ExpiryDate = expiry,
-            DaysLeft = expiry is null ? null : (int)(expiry.Value - Core.ValueObjects.BusinessTime.Today).TotalDays,
+            DaysLeft = expiry is null ? null : (int)(expiry.Value - BusinessTime.Today).TotalDays,
             IsDemoMode = settings.IsDemoMode,
             TimeZoneId = BusinessTime.TimeZoneId,
             UtcOffset = BusinessTime.UtcOffset,

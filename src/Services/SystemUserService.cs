@@ -31,7 +31,7 @@ public partial class SystemUserService : ISystemUserService
         var users = await (from user in _userManager.Users
                            join userRole in _dbContext.UserRoles on user.Id equals userRole.UserId
                            join role in _dbContext.Roles on userRole.RoleId equals role.Id
-                           where role.Name == "Admin" || role.Name == "Technician"
+                           where role.Name == ApplicationRoles.Admin || role.Name == ApplicationRoles.Technician
                            select new
                            {
                                user,
@@ -42,7 +42,7 @@ public partial class SystemUserService : ISystemUserService
         // Id collapses them to one entry, and Admin wins over Technician.
         return users
             .GroupBy(x => x.user.Id)
-            .Select(g => ToDto(g.First().user, g.Any(x => x.RoleName == "Admin") ? "Admin" : "Technician"))
+            .Select(g => ToDto(g.First().user, g.Any(x => x.RoleName == ApplicationRoles.Admin) ? ApplicationRoles.Admin : ApplicationRoles.Technician))
             .OrderBy(x => x.Role)
             .ThenBy(x => x.FirstName)
             .ToList();
@@ -226,7 +226,7 @@ public partial class SystemUserService : ISystemUserService
             ?? throw new ValidationException("Role must be Admin or Technician.");
     }
 
-    private static void EnsureSucceeded(Microsoft.AspNetCore.Identity.IdentityResult result)
+    private static void EnsureSucceeded(IdentityResult result)
     {
         if (!result.Succeeded)
         {
