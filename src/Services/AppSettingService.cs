@@ -1,7 +1,6 @@
 using Application.DTOs;
 using Application.Exceptions;
 using Application.Services;
-using AutoMapper;
 using Core.Entities;
 using Core.Interfaces;
 using Infrastructure.Persistence;

@@ -3,7 +3,6 @@ using Core.Interfaces;
 using Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
-using System;
 
 namespace Infrastructure.Services;
 

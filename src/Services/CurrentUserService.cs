@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using Application.Services;
 using Infrastructure.Persistence;
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
 namespace Infrastructure.Services;

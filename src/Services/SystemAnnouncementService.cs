@@ -5,7 +5,6 @@ using AutoMapper;
 using Core.Entities;
 using Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
-using Core.ValueObjects;
 
 namespace Infrastructure.Services;
 

@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using Application.DTOs;
 using Application.Exceptions;
 using Application.Services;
